@@ -285,3 +285,9 @@ public class ButtonSfx : MonoBehaviour
     private void Start() => GetComponent<Button>()?.onClick.AddListener(OnClick);
     public void OnClick() => s_played++;
 }
+
+/// <summary>The game's settings store; it reads through to PlayerPrefs here.</summary>
+public static class PlatformPrefs
+{
+    public static float GetFloat(string key, float defaultValue) => PlayerPrefs.GetFloat(key, defaultValue);
+}
