@@ -34,6 +34,8 @@ namespace Host
         private bool _menuVisible;
 
         public bool Quit { get; private set; }
+        /// <summary>The piece placed by the last build.</summary>
+        public GameObject Placed => _placed;
 
         public GameSession(string gameFolder) { Paths.SetGameRoot(gameFolder); }
 
