@@ -79,6 +79,8 @@ namespace ElteVik.Tests
                 "kill Skeleton", "kill Skeleton", "quit");
             string second = RunHost(folder, "give Wood 1", "give Stone 1", "build", "use", "compendium", "quit");
             Assert.Contains("Loaded class data for 'Viking' (1).", second);
+            Assert.Contains("CURRENT CLASS  |  Level 1", second);
+            Assert.Contains("Mage\nStage: Base", second);
             Assert.Contains("Mastery 0/5 | 20/300 XP to next", second);
             Assert.Contains("Trial: 2/5 kills", second);
         }
