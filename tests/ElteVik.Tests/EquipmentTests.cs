@@ -101,8 +101,8 @@ namespace ElteVik.Tests
             using (_game.Setting("Server Balance", "Preset", "Casual"))
             {
                 _game.WithClass("Warrior");
-                Assert.Equal("HECS_WarriorAwakeningStone:1,Bronze:3,TrollHide:2", Text(Requirements.AwakeningRequirementService.GetRequirements(ClassStage.FirstPromotion, "warrior_berserker")));
-                Assert.Equal("HECS_LightOfTheGod:1,Coins:100", Text(ClassRespecService.GetRequirements(ClassStage.FirstPromotion)));
+                Assert.Equal("HECS_WarriorAwakeningStone:1,Bronze:3,TrollHide:2", HostGame.Costs(Requirements.AwakeningRequirementService.GetRequirements(ClassStage.FirstPromotion, "warrior_berserker")));
+                Assert.Equal("HECS_LightOfTheGod:1,Coins:100", HostGame.Costs(ClassRespecService.GetRequirements(ClassStage.FirstPromotion)));
                 Assert.Equal(3, ClassProgressionTasks.TrialRequired(ClassStage.FirstPromotion));
                 Assert.Equal(12.5f, ClassEquipmentPenalties.Get(ClassId.Warrior).WrongWeaponDamage);
                 _game.Run("kill Troll");
@@ -122,7 +122,5 @@ namespace ElteVik.Tests
             }
         }
 
-        private static string Text(System.Collections.Generic.IEnumerable<Requirements.ResourceRequirement> requirements) =>
-            string.Join(",", requirements.Select(r => r.PrefabName + ":" + r.Amount));
     }
 }

@@ -75,6 +75,9 @@ namespace ElteVik.Tests
             return new Restore(() => Run($"set [{section}] {key} = {old}"));
         }
 
+        public static string Costs(System.Collections.Generic.IEnumerable<Requirements.ResourceRequirement> requirements) =>
+            string.Join(",", requirements.Select(r => r.PrefabName + ":" + r.Amount));
+
         public static float Damage(string output) =>
             float.Parse(Regex.Match(output, @"for ([\d.]+) damage").Groups[1].Value, CultureInfo.InvariantCulture);
 

@@ -14,14 +14,12 @@ namespace ElteVik.Tests
     {
         private readonly HostGame _game = HostGame.Instance;
 
-        private static string Text(System.Collections.Generic.IEnumerable<ResourceRequirement> requirements) =>
-            string.Join(",", requirements.Select(r => r.PrefabName + ":" + r.Amount));
 
         [Fact]
         public void Parser_ReadsGoodEntriesAndSkipsBadOnes()
         {
-            Assert.Equal("Wood:2,Stone:3", Text(RequirementParser.Parse(" Wood:2 , Stone : 3")));
-            Assert.Equal("Bronze:2", Text(RequirementParser.Parse("Wood:0,Stone,:5,Iron:x,Coins:-1,Flint:1:2,Bronze:2")));
+            Assert.Equal("Wood:2,Stone:3", HostGame.Costs(RequirementParser.Parse(" Wood:2 , Stone : 3")));
+            Assert.Equal("Bronze:2", HostGame.Costs(RequirementParser.Parse("Wood:0,Stone,:5,Iron:x,Coins:-1,Flint:1:2,Bronze:2")));
             Assert.Empty(RequirementParser.Parse(null));
             Assert.Empty(RequirementParser.Parse("  "));
         }
@@ -30,15 +28,15 @@ namespace ElteVik.Tests
         public void AwakeningCost_IsStonesAndClassMaterialsWithExtrasOnlyWhenIncluded()
         {
             _game.WithClass("Warrior");
-            Assert.Equal("HECS_WarriorAwakeningStone:2,Bronze:5,TrollHide:3", Text(AwakeningRequirementService.GetRequirements(ClassStage.FirstPromotion, "warrior_berserker")));
-            Assert.Equal("HECS_WarriorAwakeningStone:5", Text(AwakeningRequirementService.GetRequirements(ClassStage.SecondPromotion, null)));
+            Assert.Equal("HECS_WarriorAwakeningStone:2,Bronze:5,TrollHide:3", HostGame.Costs(AwakeningRequirementService.GetRequirements(ClassStage.FirstPromotion, "warrior_berserker")));
+            Assert.Equal("HECS_WarriorAwakeningStone:5", HostGame.Costs(AwakeningRequirementService.GetRequirements(ClassStage.SecondPromotion, null)));
             using (_game.Setting("Awakening Stones", "IncludeExtraMaterials", "true"))
             {
                 Assert.Equal("HECS_WarriorAwakeningStone:2,Bronze:5,TrollHide:3,SurtlingCore:5,Ruby:2",
-                    Text(AwakeningRequirementService.GetRequirements(ClassStage.FirstPromotion, "warrior_berserker")));
+                    HostGame.Costs(AwakeningRequirementService.GetRequirements(ClassStage.FirstPromotion, "warrior_berserker")));
                 using (_game.Setting("Awakening Requirements", "FirstPromotion", "Bronze:1"))
                     Assert.Equal("HECS_WarriorAwakeningStone:2,Bronze:6,TrollHide:3",
-                        Text(AwakeningRequirementService.GetRequirements(ClassStage.FirstPromotion, "warrior_berserker")));
+                        HostGame.Costs(AwakeningRequirementService.GetRequirements(ClassStage.FirstPromotion, "warrior_berserker")));
             }
         }
 

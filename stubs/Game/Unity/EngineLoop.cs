@@ -99,9 +99,17 @@ namespace UnityEngine
             if (now == wasActive) return;
             foreach (MonoBehaviour b in go.GetComponentsInChildren<MonoBehaviour>(true))
             {
-                if (now) Wake(b);
-                else if (b.enabled) { b.StopAllCoroutines(); Send(b, "OnDisable"); }
+                if (now && b.gameObject.activeInHierarchy) Wake(b);
+                else if (!now && b.enabled && b.m_awoken && ActiveUpTo(b.gameObject, go)) { b.StopAllCoroutines(); Send(b, "OnDisable"); }
             }
+        }
+
+        /// <summary>Whether every object from child up to, not including, top is active itself.</summary>
+        private static bool ActiveUpTo(GameObject child, GameObject top)
+        {
+            for (Transform t = child.transform; t != top.transform; t = t.parent)
+                if (!t.gameObject.activeSelf) return false;
+            return true;
         }
 
         internal static void EnabledChanged(Behaviour behaviour)
