@@ -174,7 +174,7 @@ namespace ElteVik.Altar
                 _registered = PieceManager.Instance.AddPiece(_customPiece);
                 if (_registered)
                 {
-                    ElteVikPlugin.Log.LogInfo("Obvinia Class Altar 0.0.23 registered: 3x3 stone foundation + centered stone entrance stair + Runestone_Meadows + Eikthyr OfferingBowl + 2 decorative braziers.");
+                    ElteVikPlugin.Log.LogInfo("Obvinia Class Altar " + ElteVikPlugin.ModVersion + " registered: 3x3 stone foundation + centered stone entrance stair + Runestone_Meadows + Eikthyr OfferingBowl + 2 decorative braziers.");
                     // Only the prefab event is dropped after success. The config event stays
                     // attached so costs can be refreshed.
                     PrefabManager.OnVanillaPrefabsAvailable -= OnVanillaPrefabsAvailable;

@@ -1,7 +1,8 @@
 namespace ElteVik.Models;
 
 /// <summary>
-/// Tier order; its numeric value matches the last digit of a promoted ClassId.
+/// Tier order; its numeric value is one more than the last digit of a promoted ClassId
+/// (Berserker 1100 is FirstPromotion).
 /// </summary>
 public enum ClassStage
 {

@@ -61,7 +61,7 @@ namespace ElteVik.Patches
         {
             if (_player == null || _player != Player.m_localPlayer || ObjectDB.instance == null || !TryGetZdo(out ZDO zdo) || !_view.IsOwner()) return;
             PlayerClassData data = ClassManager.Current; if (data == null || data.PlayerId != _player.GetPlayerID() || !Enum.IsDefined(typeof(BaseClass), data.BaseClass) || !Enum.IsDefined(typeof(ClassId), data.CurrentClass) || !Enum.IsDefined(typeof(ClassStage), data.CurrentStage)) return;
-            // Format is schema|family|class|stage as invariant integers, for example "1|1|3|2".
+            // Format is schema|family|class|stage as invariant integers, for example "1|1|1101|2".
             string value = string.Format(CultureInfo.InvariantCulture, "{0}|{1}|{2}|{3}", Schema, (int)data.BaseClass, (int)data.CurrentClass, (int)data.CurrentStage);
             // Writes only on change so identical saves do not resend the ZDO.
             try { if (!string.Equals(zdo.GetString(SnapshotKey, string.Empty), value, StringComparison.Ordinal)) zdo.Set(SnapshotKey, value); }

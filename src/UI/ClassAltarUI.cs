@@ -374,7 +374,7 @@ namespace ElteVik.UI
                 return;
             }
 
-            AwakeningCheckResult check = AwakeningRequirementService.Check(_player, next.Value, null);
+            AwakeningCheckResult check = AwakeningRequirementService.Check(_player, next.Value, data.SelectedPathId);
             List<string> lines = new List<string> { "Level: " + check.CurrentLevel + "/" + check.RequiredLevel };
             foreach (ResourceRequirement req in check.Requirements)
             {

@@ -20,7 +20,7 @@ namespace ElteVik.Tests
             string config = Path.Combine(_game.Folder, "BepInEx", "config", "ElteVik.cfg");
             Assert.Contains("ElteVik 0.0.26 loading...", output);
             Assert.Contains("Config ready: " + config, output);
-            Assert.Contains("Obvinia Class Altar 0.0.23 registered", output);
+            Assert.Contains("Obvinia Class Altar 0.0.26 registered", output);
             Assert.Contains("ElteVik loaded. Awakening levels: First=20, Second=60, Mythic=90", output);
             Assert.DoesNotContain("[Error", output);
             string text = File.ReadAllText(config);
