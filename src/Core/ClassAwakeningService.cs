@@ -15,7 +15,7 @@ namespace ElteVik.Core
             var data = ClassManager.Current;
             if (data == null || data.BaseClass == BaseClass.None || player != Player.m_localPlayer)
                 return false;
-            var expected = (ClassStage)((int)data.CurrentStage + 1);
+            var expected = data.CurrentStage + 1;
             // The stage > MythicPromotion check rejects the value past the last stage when the
             // player is already mythic.
             if (stage != expected || stage > ClassStage.MythicPromotion)

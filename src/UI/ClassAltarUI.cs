@@ -367,7 +367,7 @@ namespace ElteVik.UI
 
                 // Relies on ClassStage values being consecutive, so the current stage + 1 is the
                 // next stage. Mythic is handled above, so this never steps past the last stage.
-                ClassStage requirementStage = (ClassStage)((int)data.CurrentStage + 1);
+                ClassStage requirementStage = data.CurrentStage + 1;
                 int requiredLevel = ClassConfig.GetRequiredLevel(requirementStage);
                 TMProBridge.SetText(_targetClassText, requirementStage.ToString());
                 TMProBridge.SetText(_requirementsText, "Required Level: " + level + "/" + requiredLevel);
@@ -770,7 +770,7 @@ namespace ElteVik.UI
                 return;
             }
 
-            ClassStage stage = (ClassStage)((int)data.CurrentStage + 1);
+            ClassStage stage = data.CurrentStage + 1;
             IReadOnlyList<ClassProgressionPath> paths = GetAwakeningPaths(data);
             // The page index resets whenever the player, base class, target stage or selected path
             // changes. That way, browsing never starts partway through another context's path
@@ -882,7 +882,7 @@ namespace ElteVik.UI
             ClassProgressionPath path = ClassRegistry.GetPath(data.SelectedPathId);
             AddText(description, new Vector2(110f, 40f), 18, Color.white, 410f, 95f);
             string branch = data.CurrentStage == ClassStage.MythicPromotion ? "Mythic awakening complete." :
-                "Next awakening: level " + ClassConfig.GetRequiredLevel((ClassStage)((int)data.CurrentStage + 1)) + ".\n" +
+                "Next awakening: level " + ClassConfig.GetRequiredLevel(data.CurrentStage + 1) + ".\n" +
                 "Select Awaken to review the next class and materials.";
             if (path != null) branch += "\n" + path.FirstPromotionClass + " → " + path.SecondPromotionClass + " → " + path.MythicPromotionClass;
             AddText(branch, new Vector2(110f, -85f), 17, Color.white, 410f, 105f);
@@ -1087,7 +1087,7 @@ namespace ElteVik.UI
             // still tracks the reset materials.
             if (_player == null || data == null || data.BaseClass == BaseClass.None ||
                 (!_respecConfirmationPending && data.CurrentStage == ClassStage.MythicPromotion)) return string.Empty;
-            ClassStage next = (ClassStage)((int)data.CurrentStage + 1);
+            ClassStage next = data.CurrentStage + 1;
             List<string> values = new List<string>
             {
                 WackyEpicMmoApi.GetLevel().ToString(),
