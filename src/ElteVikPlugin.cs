@@ -14,7 +14,7 @@ using System.IO;
 namespace ElteVik
 {
     [BepInPlugin(ModGuid, ModName, ModVersion)]
-    [BepInDependency("com.mikesmithdev.valheim.betterui", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(BetterUiCompatibility.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(WackyEpicMmoGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
     public sealed class ElteVikPlugin : BaseUnityPlugin

@@ -362,7 +362,7 @@ namespace ElteVik.Altar
             brazierLeft.transform.localPosition = new Vector3(-2.05f, 0f, -1.15f);
             brazierLeft.transform.localRotation = Quaternion.identity;
             brazierLeft.transform.localScale = Vector3.one * 0.82f;
-            SnapVisualBottomToSurface(brazierLeft, root.transform, foundationTop, 0f);
+            SnapVisualBottomToSurface(brazierLeft, root.transform, foundationTop, BrazierLiftOffset);
             // CloneVisual stripped Fireplace and other scripts; this re-enables only the particles
             // and lights.
             PrepareDecorativeFire(brazierLeft);
@@ -371,7 +371,7 @@ namespace ElteVik.Altar
             brazierRight.transform.localPosition = new Vector3(2.05f, 0f, -1.15f);
             brazierRight.transform.localRotation = Quaternion.identity;
             brazierRight.transform.localScale = Vector3.one * 0.82f;
-            SnapVisualBottomToSurface(brazierRight, root.transform, foundationTop, 0f);
+            SnapVisualBottomToSurface(brazierRight, root.transform, foundationTop, BrazierLiftOffset);
             PrepareDecorativeFire(brazierRight);
         }
 

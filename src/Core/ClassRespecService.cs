@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ElteVik.Config;
+using ElteVik.Items;
 using ElteVik.Models;
 using ElteVik.Requirements;
 
@@ -37,7 +38,7 @@ namespace ElteVik.Core
             // If both are zero the list is empty.
             if (light > 0)
             {
-                result.Add(new ResourceRequirement("HECS_LightOfTheGod", light));
+                result.Add(new ResourceRequirement(DivineLightItem.PrefabName, light));
             }
             if (coins > 0)
             {

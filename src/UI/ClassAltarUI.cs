@@ -6,6 +6,7 @@ using Jotunn.Managers;
 using ElteVik.Assets;
 using ElteVik.Config;
 using ElteVik.Core;
+using ElteVik.Items;
 using ElteVik.Compatibility;
 using ElteVik.Models;
 using ElteVik.Requirements;
@@ -188,7 +189,7 @@ namespace ElteVik.UI
             // must check _panel for null afterwards.
             if (_panel != null || GUIManager.Instance == null || GUIManager.CustomGUIFront == null) return;
 
-            GameObject polished = VisualAssetService.Load<GameObject>("HECS_ClassAltarCanvas");
+            GameObject polished = VisualAssetService.Load<GameObject>(VisualAssetService.AltarCanvasPrefabName);
             if (polished != null)
             {
                 _panel = UnityEngine.Object.Instantiate(polished, GUIManager.CustomGUIFront.transform, false);
@@ -235,7 +236,7 @@ namespace ElteVik.UI
             _chooseClassButton = FindComponent<Button>(root.transform, "ChooseClassButton");
             // Branch buttons and labels are optional and are left out of the required check below.
             // SetBranches tolerates nulls.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < BranchButtons.Length; i++)
             {
                 BranchButtons[i] = FindComponent<Button>(root.transform, "BranchButton" + (i + 1));
                 BranchLabels[i] = FindGameObject(root.transform, "BranchLabel" + (i + 1));
@@ -725,7 +726,7 @@ namespace ElteVik.UI
             _previousClassButton = null;
             _nextClassButton = null;
             _chooseClassButton = null;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < BranchButtons.Length; i++)
             {
                 BranchButtons[i] = null;
                 BranchLabels[i] = null;
@@ -1062,7 +1063,7 @@ namespace ElteVik.UI
                 int have = AwakeningRequirementService.GetPlayerItemCount(_player, requirement.PrefabName);
                 // This one prefab has a fixed display name. All others are named through
                 // AwakeningStonePolicy.
-                string displayName = requirement.PrefabName == "HECS_LightOfTheGod" ? "Light of the God" :
+                string displayName = requirement.PrefabName == DivineLightItem.PrefabName ? DivineLightItem.DisplayName :
                     AwakeningStonePolicy.ItemName(requirement.PrefabName);
                 MaterialText(displayName + "   " + have + " / " + requirement.Amount, content.transform,
                     new Vector2(20f, y), 17, have >= requirement.Amount ? new Color(0.6f, 0.9f, 0.65f) : new Color(1f, 0.5f, 0.4f), 330f, 38f);
