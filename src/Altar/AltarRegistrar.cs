@@ -106,7 +106,7 @@ namespace ElteVik.Altar
 
             _subscribed = true;
             PrefabManager.OnVanillaPrefabsAvailable += OnVanillaPrefabsAvailable;
-            ElteVik.Config.ClassConfig.AltarBuildRequirements.SettingChanged += OnBuildRequirementsChanged;
+            ClassConfig.AltarBuildRequirements.SettingChanged += OnBuildRequirementsChanged;
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace ElteVik.Altar
         public static void Shutdown()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= OnVanillaPrefabsAvailable;
-            ElteVik.Config.ClassConfig.AltarBuildRequirements.SettingChanged -= OnBuildRequirementsChanged;
+            ClassConfig.AltarBuildRequirements.SettingChanged -= OnBuildRequirementsChanged;
             _subscribed = false;
             _vanillaPrefabsReady = false;
         }
@@ -286,9 +286,7 @@ namespace ElteVik.Altar
         /// </summary>
         private static void SnapVisualTopToSurface(GameObject visual, Transform root, float surfaceLocalY)
         {
-            bool found = false;
-            float top = float.MinValue;
-            found = TryGetMeshHeightRange(visual, root, out _, out top);
+            bool found = TryGetMeshHeightRange(visual, root, out _, out float top);
             if (!found)
             foreach (Collider collider in visual.GetComponentsInChildren<Collider>(true))
             {
@@ -377,10 +375,7 @@ namespace ElteVik.Altar
 
         private static float GetFoundationTopLocalY(Transform root, GameObject foundation)
         {
-            bool found = false;
-            float top = float.MinValue;
-
-            found = TryGetMeshHeightRange(foundation, root, out _, out top);
+            bool found = TryGetMeshHeightRange(foundation, root, out _, out float top);
             if (!found)
             foreach (Collider collider in foundation.GetComponentsInChildren<Collider>(true))
             {
@@ -747,16 +742,13 @@ namespace ElteVik.Altar
             Sprite icon = null;
             // Rendering is tried first, with yaw added from config. The fallbacks run only if it
             // throws or returns null.
-            if (icon == null)
+            try
             {
-                try
-                {
-                    icon = RenderManager.Instance.Render(prefab, RenderManager.IsometricRotation * Quaternion.Euler(0f, ClassConfig.AltarIconYawOffset.Value, 0f));
-                }
-                catch (Exception ex)
-                {
-                    ElteVikPlugin.Log.LogWarning($"Could not render Altar Hammer icon: {ex.Message}");
-                }
+                icon = RenderManager.Instance.Render(prefab, RenderManager.IsometricRotation * Quaternion.Euler(0f, ClassConfig.AltarIconYawOffset.Value, 0f));
+            }
+            catch (Exception ex)
+            {
+                ElteVikPlugin.Log.LogWarning($"Could not render Altar Hammer icon: {ex.Message}");
             }
             if (icon == null) icon = VisualAssetService.GetOptionalSprite("icon_altar");
             // The refresh path passes no sources, so after a settings change these two are

@@ -25,20 +25,18 @@ namespace ElteVik.Core
             // path already stored.
             if (stage == ClassStage.FirstPromotion)
             {
-                var requestedPath = selectedPathId ?? string.Empty;
-                if (string.IsNullOrWhiteSpace(requestedPath))
+                if (string.IsNullOrWhiteSpace(selectedPathId))
                     return false;
-                path = ClassRegistry.GetPath(requestedPath);
+                path = ClassRegistry.GetPath(selectedPathId);
                 // A path from another base class family is rejected even if its id exists.
                 if (path == null || path.RootClass != data.BaseClass)
                     return false;
             }
             else
             {
-                var currentPath = data.SelectedPathId ?? string.Empty;
-                if (string.IsNullOrWhiteSpace(currentPath))
+                if (string.IsNullOrWhiteSpace(data.SelectedPathId))
                     return false;
-                path = ClassRegistry.GetPath(currentPath);
+                path = ClassRegistry.GetPath(data.SelectedPathId);
                 if (path == null || path.RootClass != data.BaseClass)
                     return false;
             }

@@ -147,9 +147,9 @@ namespace ElteVik.Core
                     return "No class attribute passive.";
             }
             // Config overrides are read per class id, the same keys the combat code uses.
-            percent = Config.ClassBalanceConfig.Number(id,
+            percent = ClassBalanceConfig.Number(id,
                 "AttributeDamagePerPointPercent", percent);
-            cap = Config.ClassBalanceConfig.Number(id,
+            cap = ClassBalanceConfig.Number(id,
                 "AttributeDamageCapPercent", cap);
             return $"{stat}: +{percent:0.##}% {damage} damage per point ({cap:0.##}% cap).";
         }

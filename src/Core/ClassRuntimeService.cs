@@ -1,7 +1,3 @@
-using ElteVik;
-using ElteVik.Core;
-using ElteVik.Models;
-using ElteVik.Requirements;
 namespace ElteVik.Core
 {
     public static class ClassRuntimeService

@@ -1,11 +1,6 @@
-using ElteVik;
-using ElteVik.Core;
 using ElteVik.Models;
-using ElteVik.Requirements;
-using ElteVik.Config;
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 namespace ElteVik.Core
 {
     /// <summary>

@@ -250,8 +250,7 @@ namespace ElteVik.UI
                 _chooseClassButton == null)
                 return false;
 
-            var buttons = root.GetComponentsInChildren<Button>(true);
-            foreach (Button button in buttons) NorseUiTheme.ApplyButton(button);
+            foreach (Button button in root.GetComponentsInChildren<Button>(true)) NorseUiTheme.ApplyButton(button);
             // Listeners are cleared before adding, so a control is never wired twice.
             close.onClick.RemoveAllListeners();
             close.onClick.AddListener(Close);
@@ -286,7 +285,6 @@ namespace ElteVik.UI
             rt.anchoredPosition = Vector2.zero;
             rt.sizeDelta = new Vector2(950f, 775f);
             NorseUiTheme.ApplyBackground(_panel.GetComponent<Image>());
-            _panel.name = "HECS_ClassAltarPanel";
             _panel.SetActive(false);
 
             GameObject cb = GUIManager.Instance.CreateButton("X", _panel.transform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-30f, -30f), 45f, 45f);
@@ -738,8 +736,7 @@ namespace ElteVik.UI
         /// </summary>
         private static Color ClassColor(ClassId id)
         {
-            Color color;
-            return ColorUtility.TryParseHtmlString(ClassRegistry.GetColorHex(id), out color) ? color : Color.white;
+            return ColorUtility.TryParseHtmlString(ClassRegistry.GetColorHex(id), out Color color) ? color : Color.white;
         }
 
         private static IReadOnlyList<ClassProgressionPath> GetAwakeningPaths(PlayerClassData data)
