@@ -549,8 +549,8 @@ namespace ElteVik.Altar
                 {
                     for (int i = 0; i < 8; i++)
                     {
-                        Vector3 local8 = new Vector3((i & 1) == 0 ? local.min.x : local.max.x, (i & 2) == 0 ? local.min.y : local.max.y, (i & 4) == 0 ? local.min.z : local.max.z);
-                        Vector3 p = root.InverseTransformPoint(owner.TransformPoint(local8));
+                        Vector3 localCorner = new Vector3((i & 1) == 0 ? local.min.x : local.max.x, (i & 2) == 0 ? local.min.y : local.max.y, (i & 4) == 0 ? local.min.z : local.max.z);
+                        Vector3 p = root.InverseTransformPoint(owner.TransformPoint(localCorner));
                         if (!found) { result = new Bounds(p, Vector3.zero); found = true; } else { result.Encapsulate(p); }
                     }
                 }
@@ -635,8 +635,8 @@ namespace ElteVik.Altar
             interaction.size = new Vector3(2.7f, 2f, 1.8f);
             interaction.isTrigger = false;
 
-            GameObject hit = CreateChild(CreateChild(root.transform, "Interaction").transform, "InteractionPoint");
-            hit.transform.localPosition = new Vector3(0f, 1.2f, -1.75f);
+            GameObject interactionPoint = CreateChild(CreateChild(root.transform, "Interaction").transform, "InteractionPoint");
+            interactionPoint.transform.localPosition = new Vector3(0f, 1.2f, -1.75f);
 
             // Every collider under the root, including tiles, stair and braziers, is forced solid.
             // Each one except the root gets a single AltarInteractionSurface.

@@ -128,7 +128,7 @@ namespace ElteVik.Assets
             Sprite icon = Load<Sprite>(assetName) ?? LoadPortrait(assetName);
             if (icon == null)
             {
-                BaseClass root = ClassRegistrySafeRoot(classId);
+                BaseClass root = GetRootClass(classId);
                 if (root != BaseClass.None)
                 {
                     string rootAsset = "icon_" + root.ToString().ToLowerInvariant();
@@ -140,7 +140,7 @@ namespace ElteVik.Assets
             return icon;
         }
 
-        private static BaseClass ClassRegistrySafeRoot(ClassId classId)
+        private static BaseClass GetRootClass(ClassId classId)
         {
             // Falls back to None when the registry has no entry, which skips the root lookup.
             return ElteVik.Core.ClassRegistry.GetClass(classId)?.RootClass ?? BaseClass.None;

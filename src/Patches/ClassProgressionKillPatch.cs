@@ -92,34 +92,34 @@ namespace ElteVik.Patches
         [HarmonyPatch(typeof(Character), "OnDeath")]
         private static class DeathPatch { [HarmonyPrefix] private static void Prefix(Character __instance, HitData ___m_lastHit) { CreditKill(__instance, ___m_lastHit?.GetAttacker() as Player); } }
 
-        private static void CreditKill(Character __instance, Player attacker)
+        private static void CreditKill(Character victim, Player attacker)
         {
             try
             {
                 // Only the creature's owner credits, so each kill is reported once across peers;
                 // tamed creatures and players never count.
-                if (__instance == null || __instance is Player || __instance.IsTamed() || !__instance.IsOwner() || attacker == null || Credited.TryGetValue(__instance, out _)) return;
+                if (victim == null || victim is Player || victim.IsTamed() || !victim.IsOwner() || attacker == null || Credited.TryGetValue(victim, out _)) return;
                 if (ObjectDB.instance == null) return;
                 // Strips the instance suffix so "Boar(Clone)" credits as "Boar".
-                string prefab = __instance.gameObject.name.Replace("(Clone)", "").Trim();
+                string prefab = victim.gameObject.name.Replace("(Clone)", "").Trim();
                 if (string.IsNullOrWhiteSpace(prefab) || prefab.Length > 128) return;
                 if (attacker == Player.m_localPlayer)
                 {
                     if (ClassManager.Current == null || ClassManager.Current.PlayerId != attacker.GetPlayerID()) return;
                     // Marked before crediting so a second call for the same creature returns
                     // early.
-                    Credited.Add(__instance, new object());
-                    ClassProgressionTasks.Credit(prefab, __instance.IsBoss());
+                    Credited.Add(victim, new object());
+                    ClassProgressionTasks.Credit(prefab, victim.IsBoss());
                     return;
                 }
                 if (ZNet.instance == null || ZRoutedRpc.instance == null || ZDOMan.instance == null) return;
                 ZNetView view = attacker.GetComponent<ZNetView>();
-                ZDOID id = __instance.GetZDOID();
+                ZDOID id = victim.GetZDOID();
                 if (view == null || !view.IsValid() || view.GetZDO() == null || id == ZDOID.None) return;
                 // A remote attacker is credited through its own view; the victim is marked only
                 // after the invoke succeeds, so a throw leaves it eligible for the death path.
-                view.InvokeRPC(Rpc, id, prefab, __instance.IsBoss());
-                Credited.Add(__instance, new object());
+                view.InvokeRPC(Rpc, id, prefab, victim.IsBoss());
+                Credited.Add(victim, new object());
             }
             catch (Exception e) { ElteVikPlugin.Log?.LogWarning("Class kill credit failed: " + e.Message); }
         }

@@ -47,7 +47,7 @@ namespace ElteVik.UI
         private static readonly Button[] BranchButtons = new Button[3];
         private static readonly GameObject[] BranchLabels = new GameObject[3];
         private static bool _showAwakening;
-        private static ClassId? _abilitiesClass;
+        private static ClassId? _effectsClass;
         private static int _awakeningPage;
         private static string _awakeningContext = string.Empty;
         private static float _nextMaterialCheck;
@@ -114,7 +114,7 @@ namespace ElteVik.UI
             scaler.Apply();
             _respecConfirmationPending = false;
             _showAwakening = false;
-            _abilitiesClass = null;
+            _effectsClass = null;
             // Browsing restarts at the first class page only for players who have not yet picked a
             // base class.
             if (ClassManager.Current?.BaseClass == BaseClass.None)
@@ -158,7 +158,7 @@ namespace ElteVik.UI
         private static void OnClassDataChanged(PlayerClassData data)
         {
             _showAwakening = false;
-            _abilitiesClass = null;
+            _effectsClass = null;
             if (IsOpen) Refresh();
         }
 
@@ -287,9 +287,9 @@ namespace ElteVik.UI
             NorseUiTheme.ApplyBackground(_panel.GetComponent<Image>());
             _panel.SetActive(false);
 
-            GameObject cb = GUIManager.Instance.CreateButton("X", _panel.transform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-30f, -30f), 45f, 45f);
-            cb.GetComponent<Button>().onClick.AddListener(Close);
-            NorseUiTheme.ApplyButton(cb.GetComponent<Button>());
+            GameObject close = GUIManager.Instance.CreateButton("X", _panel.transform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-30f, -30f), 45f, 45f);
+            close.GetComponent<Button>().onClick.AddListener(Close);
+            NorseUiTheme.ApplyButton(close.GetComponent<Button>());
         }
 
         private static void Refresh()
@@ -504,9 +504,9 @@ namespace ElteVik.UI
                 return;
             }
 
-            if (_abilitiesClass.HasValue)
+            if (_effectsClass.HasValue)
             {
-                RenderAbilities(_abilitiesClass.Value);
+                RenderClassEffects(_effectsClass.Value);
                 return;
             }
 
@@ -529,7 +529,7 @@ namespace ElteVik.UI
             AddFallbackClassPreviewImage(id, new Vector2(-225f, 70f), 200f, 200f);
             RenderEquipmentGuidance(id);
             AddButton("Class Effects", new Vector2(0f, -175f), 220f, 36f)
-                .GetComponent<Button>().onClick.AddListener(() => ShowAbilities(id));
+                .GetComponent<Button>().onClick.AddListener(() => ShowClassEffects(id));
             AddText(definition?.DisplayName ?? selected.ToString(), new Vector2(110f, 120f), 28, GUIManager.Instance.ValheimOrange, 410f, 42f);
             AddText(definition?.Description ?? string.Empty, new Vector2(110f, 65f), 17, Color.white, 410f, 90f);
             AddText(BuildPathSummary(selected), new Vector2(110f, -45f), 16, Color.white, 410f, 125f);
@@ -794,7 +794,7 @@ namespace ElteVik.UI
             AddFallbackClassPreviewImage(target, new Vector2(-225f, 70f), 200f, 200f);
             RenderEquipmentGuidance(target);
             AddButton("Class Effects", new Vector2(0f, -160f), 240f, 36f)
-                .GetComponent<Button>().onClick.AddListener(() => ShowAbilities(target));
+                .GetComponent<Button>().onClick.AddListener(() => ShowClassEffects(target));
             AddText(target.ToString(), new Vector2(110f, 155f), 28, ClassColor(target), 410f, 45f);
             string stageName = stage == ClassStage.FirstPromotion ? "First Promotion" :
                 stage == ClassStage.SecondPromotion ? "Second Promotion" : "Mythic Promotion";
@@ -837,8 +837,8 @@ namespace ElteVik.UI
 
         private static void RenderEquipmentGuidance(ClassId id)
         {
-            GameObject gameObject = AddText(SuggestedEquipmentText(id), new Vector2(-225f, -90f), 16, Color.white, 200f, 115f);
-            foreach (Text text in gameObject.GetComponentsInChildren<Text>(true)) text.alignment = TextAnchor.UpperCenter;
+            GameObject guidance = AddText(SuggestedEquipmentText(id), new Vector2(-225f, -90f), 16, Color.white, 200f, 115f);
+            foreach (Text text in guidance.GetComponentsInChildren<Text>(true)) text.alignment = TextAnchor.UpperCenter;
         }
 
         private static string SuggestedEquipmentText(ClassId id)
@@ -849,10 +849,10 @@ namespace ElteVik.UI
                 "\nSuggested Armor:\n" + (profile.HeavyArmor ? "Heavy chest + legs" : "Light chest + legs / robes");
         }
 
-        private static void ShowAbilities(ClassId id)
+        private static void ShowClassEffects(ClassId id)
         {
             _respecConfirmationPending = false;
-            _abilitiesClass = id;
+            _effectsClass = id;
             Refresh();
         }
 
@@ -888,7 +888,7 @@ namespace ElteVik.UI
             AddButton(_respecConfirmationPending ? "Confirm Reset Class" : "Change Class", new Vector2(-225f, -270f), 210f, 48f)
                 .GetComponent<Button>().onClick.AddListener(OnChangeClassClicked);
             AddButton("Class Effects", new Vector2(0f, -270f), 200f, 48f)
-                .GetComponent<Button>().onClick.AddListener(() => ShowAbilities(data.CurrentClass));
+                .GetComponent<Button>().onClick.AddListener(() => ShowClassEffects(data.CurrentClass));
             Button awaken = AddButton("Awaken", new Vector2(225f, -270f), 210f, 48f).GetComponent<Button>();
             // Mythic is the last stage, so there is nothing to awaken into.
             awaken.interactable = data.CurrentStage != ClassStage.MythicPromotion;
@@ -924,7 +924,7 @@ namespace ElteVik.UI
             _materialSnapshot = BuildMaterialSnapshot();
         }
 
-        private static void RenderAbilities(ClassId id)
+        private static void RenderClassEffects(ClassId id)
         {
             AddText("CLASS EFFECTS: " + id, new Vector2(0f, 235f), 26, GUIManager.Instance.ValheimOrange, 800f, 45f);
             string details = ClassEquipmentSuitability.Describe(id);
@@ -975,7 +975,7 @@ namespace ElteVik.UI
             textRect.anchoredPosition = new Vector2(0f, -contentHeight / 2f);
             DynamicObjects.Add(viewport);
             AddButton("Back", new Vector2(0f, -280f), 220f, 48f).GetComponent<Button>()
-                .onClick.AddListener(() => { _abilitiesClass = null; Refresh(); });
+                .onClick.AddListener(() => { _effectsClass = null; Refresh(); });
         }
 
         private static string StageLabel(ClassStage stage)
